@@ -44,6 +44,7 @@ namespace BotCC
         [STAThread]
         static void Main(string[] args)
         {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 
             Boolean cancelEndFlg = false;
             bool allEndFlg = false;
@@ -86,7 +87,7 @@ namespace BotCC
                 decStr = AltObject.DecryptString(initParam.ApiKey, cryptKey);
                 if ( string.IsNullOrEmpty( decStr ) )
                 {
-                    AltObject.txtFileOut(InitErrLogPath, "ApiKeyが不正です");
+                    txtFileOut(InitErrLogPath, "ApiKeyが不正です");
                     Environment.Exit(99);
                 }
                 else
@@ -97,7 +98,7 @@ namespace BotCC
                 decStr = AltObject.DecryptString(initParam.ApiSecret, cryptKey);
                 if (string.IsNullOrEmpty(decStr))
                 {
-                    AltObject.txtFileOut(InitErrLogPath, "ApiSecretが不正です");
+                    txtFileOut(InitErrLogPath, "ApiSecretが不正です");
                     Environment.Exit(99);
                 }
                 else
@@ -107,7 +108,7 @@ namespace BotCC
             }
             catch (Exception e)
             {
-                AltObject.txtFileOut(InitErrLogPath, "ApiKeyまたはApiSecretが不正です");
+                txtFileOut(InitErrLogPath, "ApiKeyまたはApiSecretが不正です");
                 Environment.Exit(99);
             }
 
@@ -118,7 +119,7 @@ namespace BotCC
             // 数量金額　０チェック
             if ( initParam.InitValue == 0 )
             {
-                AltObject.txtFileOut(logPath, "初期数量金額が0です");
+                txtFileOut(logPath, "初期数量金額が0です");
                 Environment.Exit(99);
             }
 
@@ -126,7 +127,7 @@ namespace BotCC
             if ((initParam.FixBaseCurrOrAmount.ToLower() != OrderBaseCurrOrAmount.BASECURR && initParam.FixBaseCurrOrAmount.ToLower() != OrderBaseCurrOrAmount.AMOUNT) ||
                 (initParam.BaseCurrOrAmount.ToLower() != OrderBaseCurrOrAmount.BASECURR && initParam.BaseCurrOrAmount.ToLower() != OrderBaseCurrOrAmount.AMOUNT))
             {
-                AltObject.txtFileOut(logPath, "基準単位,固定単位が不正です");
+                txtFileOut(logPath, "基準単位,固定単位が不正です");
                 Environment.Exit(99);
             }
 
