@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -16,12 +15,12 @@ namespace BotCC
             {
                 return string.Empty;
             }
-            byte[] keyIv = Rfc2898DeriveBytes.Pbkdf2(Encoding.UTF8.GetBytes(password), data.Skip(8).Take(8).ToArray(),
+            byte[] keyIv = Rfc2898DeriveBytes.Pbkdf2(Encoding.UTF8.GetBytes(password), data[8..16],
                                                      10000, HashAlgorithmName.SHA256, 48);
             using (Aes aes = Aes.Create())
             {
-                aes.Key = keyIv.Take(32).ToArray();
-                return Encoding.UTF8.GetString(aes.DecryptCbc(data.Skip(16).ToArray(), keyIv.Skip(32).ToArray()));
+                aes.Key = keyIv[..32];
+                return Encoding.UTF8.GetString(aes.DecryptCbc(data[16..], keyIv[32..]));
             }
         }
     }

@@ -20,8 +20,8 @@ namespace BotCC.Tests
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
         }
 
-        // A folder holding src/InitParam.json with the given changes (a null value leaves the
-        // file out) and a ticker.json (unless bid is null).
+        // A folder holding src/InitParam.json with the given changes (the name "InitParam.json"
+        // leaves the file out) and a ticker.json (unless bid is null).
         private static string layout(decimal? bid, decimal ask, params (string name, object value)[] changes)
         {
             string dir = Directory.CreateTempSubdirectory("botcc-").FullName;
@@ -84,7 +84,7 @@ namespace BotCC.Tests
             {
                 return JArray.Parse(File.ReadAllText(Path.Combine(dir, "orders.json")));
             }
-            catch (IOException)
+            catch (Exception)   // not there yet, or being written
             {
                 return new JArray();
             }
