@@ -75,8 +75,8 @@ namespace BotCC
             logPath = tradeLogFld + "CCBchAuto_" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".txt";
             // Any value other than "buy" makes the entry a sell.
             maeOrderType = (initParam.MaeOrderType.ToLower() == "buy" ) ? OrderType.buy : OrderType.sell;
-            // The exit is a buy only when the entry setting is "sell". Otherwise it is a sell.
-            atoOrderType = (initParam.MaeOrderType.ToLower() == "sell") ? OrderType.buy : OrderType.sell;
+            // The exit is always the opposite of the entry.
+            atoOrderType = (maeOrderType == OrderType.sell) ? OrderType.buy : OrderType.sell;
 
             // 鍵情報　暗号化解除
             try
@@ -347,8 +347,8 @@ namespace BotCC
         /// <summary>
         /// This cancels the order and blocks until the result is known. It returns 0 if the cancel
         /// succeeded. It returns 1 if the cancel failed but the order is no longer open, meaning it
-        /// filled in the meantime. It returns 9 on an error. If the cancel failed and the order is
-        /// still open, it returns 0.
+        /// filled in the meantime. It returns 9 on an error, including a failed cancel of an order
+        /// that is still open.
         /// </summary>
         static int orderCancelAndChkAsync(string orderId)
         {
@@ -392,9 +392,10 @@ namespace BotCC
                     logStr += "Order Cancel NG ! Order Closed " + Environment.NewLine;
                     txtFileOut(logPath, logStr);
                     retInt = 1;
-                }else if ( retInt1 == 9 )
+                }else
                 {
-                    ErrMsg = "注文キャンセル処理 chkOrderClose Err! ";
+                    // The order is still open (1), or the check failed (9).
+                    ErrMsg = (retInt1 == 1) ? "注文キャンセル処理 Err! Order Open " : "注文キャンセル処理 chkOrderClose Err! ";
                     Console.WriteLine(ErrMsg);
                     txtFileOut(logPath, logStr + ErrMsg );
                     retInt = 9;
@@ -729,8 +730,10 @@ namespace BotCC
                 // order is pending.
                 File.WriteAllText(orderNoFileName, orderNo, enc);
             }
-            catch
+            catch (Exception e)
             {
+                txtFileOut(logPath, "orderNoFileOut Error: " + e.Message);
+                return 9;
             }
             return 0;
         }

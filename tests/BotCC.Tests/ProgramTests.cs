@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -47,9 +48,12 @@ namespace BotCC.Tests
         private static void setMarket(string dir, decimal bid, decimal ask)
         {
             string tmp = Path.Combine(dir, "ticker.tmp");
-            File.WriteAllText(tmp, new JObject { ["last"] = ask, ["bid"] = bid, ["ask"] = ask, ["high"] = ask, ["low"] = bid, ["volume"] = 1, ["timestamp"] = 1 }.ToString());
+            File.WriteAllText(tmp, market(bid, ask));
             File.Move(tmp, Path.Combine(dir, "ticker.json"), true);
         }
+
+        private static string market(decimal bid, decimal ask) =>
+            new JObject { ["last"] = ask, ["bid"] = bid, ["ask"] = ask, ["high"] = ask, ["low"] = bid, ["volume"] = 1, ["timestamp"] = 1 }.ToString();
 
         private static Process start(string dir)
         {
@@ -113,10 +117,12 @@ namespace BotCC.Tests
             Assert.Contains("Order is  Closed !", log(dir));
         }
 
-        [Fact]
-        public void SellEntrySizedByQuantityExitsWithABuyOfTheSameAmount()
+        [Theory]
+        [InlineData("sell")]
+        [InlineData("sel")]     // any word but "buy" makes a sell entry
+        public void SellEntrySizedByQuantityExitsWithABuyOfTheSameAmount(string entryType)
         {
-            string dir = layout(1010000m, 1000000m, ("MaeOrderType", "sell"), ("BaseCurrOrAmount", "amount"), ("FixBaseCurrOrAmount", "AMOUNT"),
+            string dir = layout(1010000m, 1000000m, ("MaeOrderType", entryType), ("BaseCurrOrAmount", "amount"), ("FixBaseCurrOrAmount", "AMOUNT"),
                                 ("InitValue", 0.05m), ("MaeSabun", -1000m), ("AtoSabun", -5000m), ("RunCntMax", 1));
 
             Assert.Equal(0, run(dir));
@@ -144,6 +150,27 @@ namespace BotCC.Tests
             Assert.Equal(1000000m, (decimal)book[1]["rate"]);
             Assert.Equal("sell", (string)book[2]["order_type"]);
             Assert.Contains("Order Cancel OK", log(dir));
+        }
+
+        [Fact]
+        public async Task EntryWhoseCancelFailsWhileItIsOpenStopsTheRun()
+        {
+            // ticker.json is a pipe here, so that each read of the market gets the next reply:
+            // the price, a check, the cancel (which an unreadable reply makes fail), a check.
+            string dir = layout(null, 0m, ("MaeSabun", -1000m), ("MaeOrderCloseChkCnt", 2));
+            string pipe = Path.Combine(dir, "ticker.json");
+            Process.Start("mkfifo", pipe).WaitForExit();
+            var p = start(dir);
+            foreach (string reply in new[] { market(990000m, 1000000m), market(990000m, 1000000m), "{", market(990000m, 1000000m) })
+            {
+                await Task.Run(() => File.WriteAllText(pipe, reply)).WaitAsync(TimeSpan.FromSeconds(30));
+                await Task.Delay(300);   // lets the reader close before the next reply opens the pipe
+            }
+
+            Assert.Equal(99, finish(p));
+            Assert.Equal("open", (string)Assert.Single(orders(dir))["status"]);
+            Assert.Equal("1", orderNo(dir));
+            Assert.Contains("Order Open", log(dir));
         }
 
         [Fact]
