@@ -160,8 +160,9 @@ namespace BotCC.Tests
             string dir = layout(null, 0m, ("MaeSabun", -1000m), ("MaeOrderCloseChkCnt", 2));
             string pipe = Path.Combine(dir, "ticker.json");
             Process.Start("mkfifo", pipe).WaitForExit();
+            string unfilled = market(990000m, 1000000m);
             var p = start(dir);
-            foreach (string reply in new[] { market(990000m, 1000000m), market(990000m, 1000000m), "{", market(990000m, 1000000m) })
+            foreach (string reply in new[] { unfilled, unfilled, "{", unfilled })
             {
                 await Task.Run(() => File.WriteAllText(pipe, reply)).WaitAsync(TimeSpan.FromSeconds(30));
                 await Task.Delay(300);   // lets the reader close before the next reply opens the pipe
