@@ -48,7 +48,6 @@ namespace BotCC
 
             Boolean cancelEndFlg = false;
             bool allEndFlg = false;
-            bool atoRetryFlg = false;
 
             // 起動中チェック
             if (Process.GetProcessesByName(Process.GetCurrentProcess().ProcessName).Length > 1)
@@ -81,10 +80,9 @@ namespace BotCC
             // 鍵情報　暗号化解除
             try
             {
-                string decStr = string.Empty;
                 // The key and secret are stored encrypted in the parameter file and decrypted with
                 // cryptKey. An empty result or an exception stops startup.
-                decStr = AltObject.DecryptString(initParam.ApiKey, cryptKey);
+                string decStr = AltObject.DecryptString(initParam.ApiKey, cryptKey);
                 if ( string.IsNullOrEmpty( decStr ) )
                 {
                     txtFileOut(InitErrLogPath, "ApiKeyが不正です");
@@ -94,7 +92,6 @@ namespace BotCC
                 {
                     initParam.ApiKey = decStr;
                 }
-                decStr = string.Empty;
                 decStr = AltObject.DecryptString(initParam.ApiSecret, cryptKey);
                 if (string.IsNullOrEmpty(decStr))
                 {
@@ -106,7 +103,7 @@ namespace BotCC
                     initParam.ApiSecret = decStr;
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 txtFileOut(InitErrLogPath, "ApiKeyまたはApiSecretが不正です");
                 Environment.Exit(99);
@@ -494,7 +491,7 @@ namespace BotCC
                 }
 
                 Console.WriteLine(o);
-                txtFileOut(logPath, (o).ToString() + Environment.NewLine);
+                txtFileOut(logPath, o.ToString() + Environment.NewLine);
                 // lastOrderId stays empty if the post throws. orderPost relies on this to detect a
                 // failed order.
                 lastOrderId = o.id;
@@ -563,8 +560,7 @@ namespace BotCC
         private static decimal getLastPrice(OrderType ordertype)
         {
             decimal lastPrice = 0;
-            Ticker ticker = new Ticker();
-            ticker = getTicker();
+            Ticker ticker = getTicker();
             try
             {
                 if (ordertype == OrderType.buy)
@@ -634,8 +630,7 @@ namespace BotCC
             {
                 try
                 {
-                    var task = await client.GetMyOpenOrders();
-                    orders = task;
+                    orders = await client.GetMyOpenOrders();
                     rslt = orders.success;
                     // The API's success flag is compared as the string "true". Any other value is
                     // treated as a system error (9).
@@ -657,8 +652,8 @@ namespace BotCC
 
                             foreach (var order in orders.orders)
                             {
-                                txtFileOut(logPath, Newtonsoft.Json.JsonConvert.SerializeObject(order, Formatting.Indented) + Environment.NewLine);
-                                Console.WriteLine(Newtonsoft.Json.JsonConvert.SerializeObject(order, Formatting.Indented));
+                                txtFileOut(logPath, JsonConvert.SerializeObject(order, Formatting.Indented) + Environment.NewLine);
+                                Console.WriteLine(JsonConvert.SerializeObject(order, Formatting.Indented));
                                 if (order.id == orderId)
                                 {
                                     pendingAmount = order.pending_amount;
