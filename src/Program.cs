@@ -228,7 +228,7 @@ namespace BotCC
                     if (!cancelEndFlg)
                     {
                         // 注文キャンセル、キャンセル結果確認
-                        int retInt = orderCancelAndChkAsync(lastOrderId);
+                        int retInt = orderCancelAndChk(lastOrderId);
                         if (retInt != 0)
                         {
                             if (retInt == 1)
@@ -283,7 +283,7 @@ namespace BotCC
                             // 後注文約定せず　キャンセル処理
                             {
                                 // 注文キャンセル、キャンセル結果確認
-                                int retInt = orderCancelAndChkAsync(lastOrderId);
+                                int retInt = orderCancelAndChk(lastOrderId);
                                 if (retInt != 0)
                                 {
                                     if (retInt == 1)
@@ -347,7 +347,7 @@ namespace BotCC
         /// filled in the meantime. It returns 9 on an error, including a failed cancel of an order
         /// that is still open.
         /// </summary>
-        static int orderCancelAndChkAsync(string orderId)
+        static int orderCancelAndChk(string orderId)
         {
             int retInt = 0;
             string logStr = string.Empty;
@@ -382,8 +382,8 @@ namespace BotCC
             else if (execRet == 9)
             {
                 // キャンセル失敗したので　クローズチェック
-                int retInt1 = chkOrderClose(orderId);
-                if (retInt1 == 0)
+                int chkOrderRslt = chkOrderClose(orderId);
+                if (chkOrderRslt == 0)
                 {
                     // オーダーがクローズだったので OK　前注文のオーダー
                     logStr += "Order Cancel NG ! Order Closed " + Environment.NewLine;
@@ -392,7 +392,7 @@ namespace BotCC
                 }else
                 {
                     // The order is still open (1), or the check failed (9).
-                    ErrMsg = (retInt1 == 1) ? "注文キャンセル処理 Err! Order Open " : "注文キャンセル処理 chkOrderClose Err! ";
+                    ErrMsg = (chkOrderRslt == 1) ? "注文キャンセル処理 Err! Order Open " : "注文キャンセル処理 chkOrderClose Err! ";
                     Console.WriteLine(ErrMsg);
                     txtFileOut(logPath, logStr + ErrMsg );
                     retInt = 9;
@@ -415,15 +415,15 @@ namespace BotCC
 
             try
             {
-                var task = await client.DeleteOrder(delOrderId);
-                Console.WriteLine(string.Format("Success: {0}\n", task.success));
-                Console.WriteLine(string.Format("Id: {0}\n", task.orderId));
+                var res = await client.DeleteOrder(delOrderId);
+                Console.WriteLine(string.Format("Success: {0}\n", res.success));
+                Console.WriteLine(string.Format("Id: {0}\n", res.orderId));
                 logStr = Environment.NewLine +
                          "========================================" + Environment.NewLine +
                          "my orders (for cancel)" + Environment.NewLine +
                          "========================================" + Environment.NewLine +
-                         string.Format("Success: {0}\n", task.success) +
-                         string.Format("Id: {0}\n", task.orderId);
+                         string.Format("Success: {0}\n", res.success) +
+                         string.Format("Id: {0}\n", res.orderId);
                 // A successful cancel clears the saved order number, so the next start does not
                 // wait on an order that no longer exists.
                 orderNoFileOut(string.Empty);
@@ -440,7 +440,7 @@ namespace BotCC
         }
 
 
-        // Send some Orders
+        // Send an order
         static int orderPost(OrderType ordertype)
         {
             int retInt = 0;
@@ -451,7 +451,7 @@ namespace BotCC
             {
                 try
                 {
-                    await SendSomeOrders(ordertype, orderPrice, orderAmount);
+                    await SendOrder(ordertype, orderPrice, orderAmount);
                 }
                 catch (Exception e)
                 {
@@ -461,7 +461,7 @@ namespace BotCC
                 }           
             }).Wait();
 
-            // This check catches failures that SendSomeOrders logged and swallowed itself, which
+            // This check catches failures that SendOrder logged and swallowed itself, which
             // the catch block never sees.
             if (lastOrderId == "")
             {
@@ -477,7 +477,7 @@ namespace BotCC
         /// Places a limit order of the given type at the given price and amount.
         /// </summary>
         /// <returns>Task.</returns>
-        static async Task SendSomeOrders(OrderType orderType, decimal price, decimal amount)
+        static async Task SendOrder(OrderType orderType, decimal price, decimal amount)
         {
             try
             {
@@ -535,7 +535,7 @@ namespace BotCC
         // 後注文発注パラメータセット
         private static void setAtoOrderParm()
         {
-            // The exit price builds on orderPrice, which SendSomeOrders overwrote with the rate
+            // The exit price builds on orderPrice, which SendOrder overwrote with the rate
             // the exchange reported for the entry order, or which the retry path set to the
             // ticker's last price. Every retry adds AtoSabun again to that fresh price, not to the
             // entry price.
